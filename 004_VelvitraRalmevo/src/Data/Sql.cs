@@ -1,6 +1,5 @@
 using Velvitra.Ralmevo.Dto;
 using Velvitra.Ext.Data;
-using Velvitra.Ext.Exceptions;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -95,6 +95,7 @@ namespace Velvitra.Ext.Data
                     param.ParameterName = col.ColumnName ?? "";
                     param.DbType = SqlBaseHelper.MapSystemType(col.DataType);
                     param.SourceColumn = col.ColumnName;
+                    cmd.Parameters.Add(param);
                 }
             }
 
@@ -364,7 +365,7 @@ namespace Velvitra.Ext.Data
         /// DBNull maps to 0. A null argument throws NullReferenceException from GetType. Decimal
         /// and float are truncated toward zero, e.g. 2.9m gives 2.
         /// </summary>
-        public static int ToInt(object o)
+        public static int ToInt(this object o)
         {
             if (o is int)
             {

@@ -1,12 +1,9 @@
-using Velvitra.Forma.Utils;
-using Velvitra.Ext.DB.Models;
 using System;
 using System.Data.SqlClient;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Data.SqlTypes;
-using ASRS.Ext.Utils.Servicemanager;
 
 namespace Velvitra.Ext.Utils
 {
