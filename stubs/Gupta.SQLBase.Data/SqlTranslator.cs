@@ -25,6 +25,8 @@ namespace Gupta.SQLBase.Data
         private static readonly Regex _reSubSelect = new Regex(@"^\(\s*select\b", RegexOptions.IgnoreCase);
         private static readonly Regex _reFrom = new Regex(@"\bfrom\b", RegexOptions.IgnoreCase);
         private static readonly Regex _reFromEnd = new Regex(@"\b(where|group|order|having|union)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex _reSelect = new Regex(@"^\s*select\s+(distinct\s+)?", RegexOptions.IgnoreCase);
+        private static readonly Regex _reRowId = new Regex(@"^(\w+\.)?rowid$", RegexOptions.IgnoreCase);
         private static readonly Regex _reWrite = new Regex(@"^\s*(insert|update|delete|create|alter|drop)\b", RegexOptions.IgnoreCase);
 
         /// <summary>The format that DATE, TIME and DATETIME values are stored in.</summary>
@@ -45,6 +47,7 @@ namespace Gupta.SQLBase.Data
                 s = OuterJoins(s);
             if (s.TrimStart().StartsWith("select", StringComparison.OrdinalIgnoreCase))
                 s = _reInto.Replace(s, " ");
+            s = RowIds(s);
             s = IsNa(s);
             s = _reAtFunc.Replace(s, m => {
                 string strFunc = m.Groups[1].Value.ToLowerInvariant();
@@ -56,6 +59,21 @@ namespace Gupta.SQLBase.Data
             s = _reBind.Replace(s, m => { binds.Add(m.Groups[1].Value); return "@p" + (binds.Count - 1).ToString(); });
 
             return _reMasked.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
+        }
+
+        /// <summary>
+        /// A ROWID in the select list comes back as text named ROWID, also where SQLite shows
+        /// it under the name of an INTEGER PRIMARY KEY column.
+        /// </summary>
+        private static string RowIds(string s)
+        {
+            Match mSelect = _reSelect.Match(s);
+            Match mFrom = mSelect.Success ? FirstAtDepthZero(_reFrom, s, mSelect.Length) : null;
+            if (mFrom == null)
+                return s;
+            var items = SplitAtDepthZero(s.Substring(mSelect.Length, mFrom.Index - mSelect.Length))
+                .Select(i => _reRowId.IsMatch(i) ? "cast(" + i + " as text) as ROWID" : i);
+            return s.Substring(0, mSelect.Length) + string.Join(", ", items) + " " + s.Substring(mFrom.Index);
         }
 
         /// <summary>@isna(x) is 1 when x is null, else 0.</summary>

@@ -68,6 +68,16 @@ namespace Velvitra.Tests
             }
         }
 
+        /// <summary>
+        /// A new database from the schema with the rows of data/seed.sql.
+        /// </summary>
+        public static string CreateSeeded()
+        {
+            string strName = Create();
+            Exec(strName, File.ReadAllText(Path.Combine(Root, "tests", "Velvitra.Tests", "data", "seed.sql")));
+            return strName;
+        }
+
         public static void Exec(string strName, string strSql) => Sqlite3(Path.Combine(DbDir, strName + ".db"), strSql);
     }
 }

@@ -34,7 +34,9 @@ namespace Velvitra.Ralmevo.Data
 
 		public int GetBetNrByPW(SqlBaseEnv v, string strUserName, string strPw)
 		{
-			return GetBetNr(v, strUserName, Security.MakeHash(strPw));
+			// MakeHash salts at random, so the stored hash is verified rather than compared.
+			object[] ao = v.InitCmd("select BETNR, OAHASH from BETEILIGTE where ADVONETUSER=:1", v.CCmdArg(strUserName)).ExecVector();
+			return ao != null && Security.VerifyHash(strPw, ao[1] as string) ? (int)ao[0] : -1;
 		}
 
 		public void ActivateUser(SqlBaseEnv v, int nBetNr, string strGuid, string strCode, string strUsername,

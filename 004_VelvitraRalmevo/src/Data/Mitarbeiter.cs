@@ -46,7 +46,7 @@ namespace Velvitra.Ralmevo.Data
     public int GetNrByKurzel(SqlBaseEnv v, string strKuerzel, string strEncryptedPassword)
     {
       return v.InitCmd("select NR from MITARBEITER where KUERZEL=:1 and PASSWORD=:2",
-        v.CCmdArg(strKuerzel), v.CCmdArg(strEncryptedPassword)).ExecInt() ?? -1;
+        v.CCmdArg(strKuerzel), v.CCmdArg(strEncryptedPassword)).ExecShort() ?? -1;
     }
 
     /// <summary>
