@@ -53,10 +53,10 @@ namespace Gupta.SQLBase.Data
                 string strFunc = m.Groups[1].Value.ToLowerInvariant();
                 return (strFunc == "nullvalue" ? "ifnull" : strFunc == "if" ? "iif" : strFunc) + "(";
             });
+            s = _reBind.Replace(s, m => { binds.Add(m.Groups[1].Value); return "@p" + (binds.Count - 1).ToString(); });
             s = _reSysDateTime.Replace(s, "strftime('%Y-%m-%d %H:%M:%f','now','localtime')");
             s = _reSysDate.Replace(s, "strftime('%Y-%m-%d 00:00:00.000','now','localtime')");
             s = _reSysTime.Replace(s, "strftime('2000-01-01 %H:%M:%f','now','localtime')");
-            s = _reBind.Replace(s, m => { binds.Add(m.Groups[1].Value); return "@p" + (binds.Count - 1).ToString(); });
 
             return _reMasked.Replace(s, m => literals[int.Parse(m.Groups[1].Value)]);
         }
