@@ -162,8 +162,9 @@ namespace Evvitra.Common
 		/// <summary>
 		/// Splits the document at runs of at least nSplitWhite empty white pages or nSplitBlack
 		/// empty black pages (0 turns either off). A page is empty when at least dMinPercentWhite
-		/// (or dMinPercentBlack) percent of its image's pixels are white (or black); a page without
-		/// an image and without text is white. The empty pages of a run are dropped, and each part
+		/// (or dMinPercentBlack) percent of its image's pixels are white (or black) and it has no
+		/// text, neither in the document nor in the OCR's layoutResult; a page without an image or
+		/// text is white. The empty pages of a run are dropped, and each part
 		/// is saved as strOutFile_seiteNNN.pdf, NNN its first page. Without a run nothing is saved
 		/// and no file is returned; on an error strErrMsg is set and null returned.
 		/// </summary>
@@ -177,7 +178,12 @@ namespace Evvitra.Common
 				int nPages = doc.Pages.Count;
 				var empty = new char[nPages];
 				for (int i = 0; i < nPages; i++)
-					empty[i] = EmptyPage(doc.Pages[i], dMinPercentWhite, dMinPercentBlack);
+				{
+					// A page with text, in the document or recognised by the OCR, is never empty.
+					string strOcrText = layoutResult?.Pages.FirstOrDefault(p => p.PageNumber == i + 1)?.Text;
+					bool bText = !string.IsNullOrWhiteSpace(strOcrText) || !string.IsNullOrWhiteSpace(doc.Pages[i].ExtractText());
+					empty[i] = bText ? ' ' : EmptyPage(doc.Pages[i], dMinPercentWhite, dMinPercentBlack);
+				}
 
 				// Pages of a long enough run of one colour separate the parts.
 				var separator = new bool[nPages];
@@ -237,7 +243,7 @@ namespace Evvitra.Common
 			{
 				Image img = images.OrderByDescending(i => i.Width * i.Height).FirstOrDefault();
 				if (img == null)
-					return string.IsNullOrWhiteSpace(page.ExtractText()) ? 'W' : ' ';
+					return 'W';
 
 				// Judged on a copy of at most 300 pixels a side.
 				double dScale = Math.Min(1.0, 300.0 / Math.Max(img.Width, img.Height));

@@ -21,7 +21,7 @@ namespace Velvitra.Tests
 
         private static string FindRoot()
         {
-            string strDir = AppDomain.CurrentDomain.BaseDirectory;
+            string strDir = Path.GetDirectoryName(typeof(TestDb).Assembly.Location);
             while (!File.Exists(Path.Combine(strDir, "sql", "ralmevo.sql")))
                 strDir = Path.GetDirectoryName(strDir);
             return strDir;
