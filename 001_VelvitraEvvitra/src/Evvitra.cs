@@ -1141,7 +1141,7 @@ namespace Velvitra.Evvitra
                 var strNr = nAkte.ToString();
                 if (sws.Settings.JahresOrdner)
                 {
-                    strDest = ExtUtils.CombinePath(strDest, strNr.Substring(4));
+                    strDest = ExtUtils.CombinePath(strDest, strNr.Substring(0, 4));
                 }
                 strDest = ExtUtils.CombinePath(strDest, strNr);
             }

@@ -144,7 +144,7 @@ namespace Velvitra.Evvitra
             OcrAccuracy = (byte)s.GetIntVal("OcrAccuracy").GetValueOrDefault();
             OcrSplitOnEmptyWhitePages = s.GetIntVal("OcrSplitOnEmptyWhitePages").GetValueOrDefault();
             OcrSplitOnEmptyBlackPages = s.GetIntVal("OcrSplitOnEmptyBlackPages").GetValueOrDefault();
-            OcrSplitOnEmptyWhitePages = s.GetIntVal("OcrSplitOnEmptyWhitePages").GetValueOrDefault();
+            OcrMinWhiteLevelPercent = s.GetDoubleVal("OcrMinWhiteLevelPercent").GetValueOrDefault();
             RemoveEmptyWhitePages = s.GetIntVal("RemoveEmptyWhitePages").GetValueOrDefault() != 0;
             RemoveEmptyBlackPages = s.GetIntVal("RemoveEmptyBlackPages").GetValueOrDefault() != 0;
             OcrMinBlackLevelPercent = s.GetDoubleVal("OcrMinBlackLevelPercent").GetValueOrDefault();
@@ -191,6 +191,7 @@ namespace Velvitra.Evvitra
             UseImageOnly = s.GetIntVal("UseXST").GetValueOrDefault(0) == 0;
             Inbox = s.GetIntVal("NoInbox").GetValueOrDefault(0) == 0;
             _bKeepFilenames = s.GetIntVal("KeepFilenames").GetValueOrDefault(0) != 0;
+            JahresOrdner = s.GetIntVal("JahresOrdner").GetValueOrDefault(0) != 0;
             CutNumbersFromInfo = s.GetIntVal("CutNumbersFromInfo").GetValueOrDefault(0) != 0;
             IgnoreAkteInFilename = s.GetIntVal("IgnoreInfoInFilename").GetValueOrDefault(0) != 0;
             ConvertToPDFA = s.GetIntVal("PDFAConversion").GetValueOrDefault(0) != 0;

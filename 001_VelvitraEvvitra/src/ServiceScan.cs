@@ -41,6 +41,8 @@ namespace Velvitra.Evvitra
             InitializeComponent();
             _settings = new GlobalSettings();
             _settings.ReadSettings();
+            // A missing source folder with ExitOnSourceDirError ends Worker, as OnStop does.
+            Evvitra.Instance.StopService += (sender, e) => _eventStop.Set();
         }
 
         private void Log(string strEntry)

@@ -264,8 +264,7 @@ namespace Velvitra.Evvitra
                         // The stream is rewound because earlier reads may have left its position
                         // at the end.
                         si.Stream.Position = 0;
-                        var decoder = new System.Windows.Media.Imaging.TiffBitmapDecoder(si.Stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.None);
-                        nPages = decoder.Frames.Count;
+                        nPages = TiffFrameCount(si.Stream);
                     }
                     catch (Exception ex)
                     {
@@ -315,6 +314,17 @@ namespace Velvitra.Evvitra
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Counts the frames with WPF's decoder. A method of its own, so that where WPF is missing
+        /// (Mono has no PresentationCore) only this call fails, not the caller.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int TiffFrameCount(Stream stream)
+        {
+            var decoder = new System.Windows.Media.Imaging.TiffBitmapDecoder(stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.None);
+            return decoder.Frames.Count;
         }
 
         internal static string GenNewFileName(string strFile)
