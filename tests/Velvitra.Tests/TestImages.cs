@@ -45,6 +45,16 @@ namespace Velvitra.Tests
             }
         }
 
+        /// <summary>A PDF of one page of text.</summary>
+        public static byte[] TextPdf(string strText)
+        {
+            using (var builder = new PdfDocumentBuilder())
+            {
+                builder.AddPage(595, 842).AddText(strText, 12, new PdfPoint(50, 700), builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica));
+                return builder.Build();
+            }
+        }
+
         /// <summary>A multi-page TIFF: 8-bit grey, uncompressed, one strip a page.</summary>
         public static byte[] Tiff(params Bitmap[] pages)
         {
