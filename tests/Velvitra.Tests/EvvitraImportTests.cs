@@ -14,16 +14,12 @@ namespace Velvitra.Tests
     [Collection("Evvitra")]
     public class EvvitraImportTests
     {
-        private const string Folders =
-            "insert into STANDORTE (BEZEICHNUNG, AKTE, AKTENORDNER) values ('Kanzlei', 0, NULL);\n" +
-            "insert into PFADE (MNR, STANDORT, STANDARDORDNER) values (1, 'Kanzlei', '{0}');\n";
-
         [Fact]
         public void AScanNamedByCaseNumberIsFiledToTheCase()
         {
             var e = new EvvitraSetup("AssignTo=AB\nEntryText=Posteingang Scan");
             string strCaseDir = Path.Combine(e.Dest, "AB");
-            TestDb.Exec(e.Db, string.Format(Folders, strCaseDir));
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, strCaseDir));
             string strSrc = e.SrcFile("2024000123.pdf", TestImages.TextPdf("Schreiben"));
 
             e.RunUntil(() => !File.Exists(strSrc) && e.Scalar("select count(*) from VORGELEGT") as int? == 1);
@@ -77,7 +73,7 @@ namespace Velvitra.Tests
         {
             var e = new EvvitraSetup("UseXST=1\nOcrFileTypes=tif");
             string strCaseDir = Path.Combine(e.Dest, "AB");
-            TestDb.Exec(e.Db, string.Format(Folders, strCaseDir));
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, strCaseDir));
             e.SrcFile("scan1.xst", System.Text.Encoding.ASCII.GetBytes("<Scan>\r\n<Field MetaDataValue=\"123/24\" />\r\n</Scan>\r\n"));
             string strScan = e.SrcFile("scan1.tif", TestImages.Tiff(TestImages.Page("Brief", Color.White), TestImages.Page("Anlage", Color.White)));
             string strBadXst = e.SrcFile("scan2.xst", System.Text.Encoding.ASCII.GetBytes("<Scan />\r\n"));

@@ -22,10 +22,6 @@ namespace Velvitra.Tests
     [Collection("Evvitra")]
     public class EvvitraJobsTests
     {
-        private const string CaseFolder =
-            "insert into STANDORTE (BEZEICHNUNG, AKTE, AKTENORDNER) values ('Kanzlei', 0, NULL);\n" +
-            "insert into PFADE (MNR, STANDORT, STANDARDORDNER) values (1, 'Kanzlei', '{0}');\n";
-
         /// <summary>One pass of the queue's worker, as its task runs it every 30 seconds.</summary>
         private static void QueuePass(OcrWorkingQueue queue) =>
             typeof(OcrWorkingQueue).GetMethod("Worker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(queue, null);
@@ -47,7 +43,7 @@ namespace Velvitra.Tests
                 "SqlCommand1=insert into HISTORY (HNR, NR, DATEI, HART) values ($NextIndex(HISTORY, HNR)$, %AkteNr%, '%DestFile%', '%Betreff%')\n" +
                 "SqlCommand2=update AKTEN set WEGEN='%Betreff%' where NR=%AkteNr%");
             string strCaseDir = Path.Combine(e.Dest, "AB");
-            TestDb.Exec(e.Db, string.Format(CaseFolder, strCaseDir) + "insert into HISTORY (HNR) values (41);");
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, strCaseDir) + "insert into HISTORY (HNR) values (41);");
             string strDoc = e.SrcFile("brief.pdf", TestImages.TextPdf("Brief"));
             string strXml = e.SrcFile("brief.xml", System.Text.Encoding.UTF8.GetBytes(
                 $"<Import xmlns=\"urn:import\"><Datei>{strDoc}</Datei><Akte>2024000123</Akte><Betreff>Klage</Betreff></Import>"));
@@ -67,7 +63,7 @@ namespace Velvitra.Tests
         public void DocumentsAreStoredInTheDatabase()
         {
             var e = new EvvitraSetup("StoreDocumentsInDatabase=1");
-            TestDb.Exec(e.Db, string.Format(CaseFolder, e.Dest));
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, e.Dest));
             byte[] pdf = TestImages.TextPdf("Im Archiv");
             e.SrcFile("2024000123.pdf", pdf);
 
@@ -93,7 +89,7 @@ namespace Velvitra.Tests
         {
             var e = new EvvitraSetup("ReadAZfromPDF=1\nPDFAConversion=1");
             string strCaseDir = Path.Combine(e.Dest, "AB");
-            TestDb.Exec(e.Db, string.Format(CaseFolder, strCaseDir) + "insert into AKTEN (NR, AZ, SB) values (2024000124, '124/24', 'AB');");
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, strCaseDir) + "insert into AKTEN (NR, AZ, SB) values (2024000124, '124/24', 'AB');");
             e.SrcFile("eins.pdf", TestImages.TextPdf("Ihr Zeichen 123/24, Schreiben vom 1.2.2024"));
             e.SrcFile("zwei.pdf", TestImages.TextPdf("In den Sachen 123/24 und 124/24"));
             e.SrcFile("drei.pdf", TestImages.TextPdf("Ohne Zeichen"));
@@ -113,7 +109,7 @@ namespace Velvitra.Tests
         public void TheOcrQueueCountsFailedTriesAndGivesUpAfterThree()
         {
             var e = new EvvitraSetup("OcrFileTypes=pdf");
-            TestDb.Exec(e.Db, string.Format(CaseFolder, e.Dest));
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, e.Dest));
             e.SrcFile("2024000123.pdf", TestImages.ScannedPdf(TestImages.Page("Schreiben des Gerichts", Color.White)));
             e.RunUntil(() => e.Scalar("select count(*) from OCRQUEUE") as int? == 1);
             Assert.Equal("Eingangspost (OCR ausstehend)", e.Scalar("select HART from HISTORY"));
@@ -171,7 +167,7 @@ namespace Velvitra.Tests
         public void StopEndsTheTimerAndShutDownTheOcrRun()
         {
             var e = new EvvitraSetup("OcrFileTypes=pdf");
-            TestDb.Exec(e.Db, string.Format(CaseFolder, e.Dest));
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, e.Dest));
             EvvitraService.Instance.Start();
             EvvitraService.Instance.Stop();
             string strSrc = e.SrcFile("2024000123.pdf", TestImages.ScannedPdf(TestImages.Page("Brief", Color.White)));

@@ -18,6 +18,11 @@ namespace Velvitra.Tests
     {
         private static int _nCount;
 
+        /// <summary>SQL for location 'Kanzlei' whose cases of clerk AB (staff 1) go to folder {0}.</summary>
+        public const string CaseFolder =
+            "insert into STANDORTE (BEZEICHNUNG, AKTE, AKTENORDNER) values ('Kanzlei', 0, NULL);\n" +
+            "insert into PFADE (MNR, STANDORT, STANDARDORDNER) values (1, 'Kanzlei', '{0}');\n";
+
         public string Db { get; }
         public string Section { get; }
         public string Src { get; }
