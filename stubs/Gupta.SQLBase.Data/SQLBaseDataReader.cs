@@ -6,6 +6,7 @@ using System.Collections;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using Mono.Data.Sqlite;
 
@@ -25,9 +26,22 @@ namespace Gupta.SQLBase.Data
             _conn.AddReader(this);
         }
 
-        private enum Kind { Plain, Int, Decimal, LongVar, LongBin, RowId }
+        private enum Kind { Plain, Int, Decimal, LongVar, LongBin, RowId, Untyped }
+
+        // The declared kind of each column, read once; only untyped columns are judged per row.
+        private Kind[] _kinds;
 
         private Kind KindOf(int i)
+        {
+            if (_kinds == null)
+                _kinds = Enumerable.Range(0, FieldCount).Select(DeclaredKind).ToArray();
+            if (_kinds[i] != Kind.Untyped)
+                return _kinds[i];
+            Type t = _inner.GetFieldType(i);
+            return t == typeof(long) ? Kind.Int : t == typeof(double) ? Kind.Decimal : Kind.Plain;
+        }
+
+        private Kind DeclaredKind(int i)
         {
             if (string.Equals(_inner.GetName(i), "ROWID", StringComparison.OrdinalIgnoreCase))
                 return Kind.RowId;
@@ -36,12 +50,7 @@ namespace Gupta.SQLBase.Data
                 return strType.Contains("BIN") ? Kind.LongBin : Kind.LongVar;
             if (strType == "INTEGER" || strType == "INT")
                 return Kind.Int;
-            if (strType.Length == 0)
-            {
-                Type t = _inner.GetFieldType(i);
-                return t == typeof(long) ? Kind.Int : t == typeof(double) ? Kind.Decimal : Kind.Plain;
-            }
-            return Kind.Plain;
+            return strType.Length == 0 ? Kind.Untyped : Kind.Plain;
         }
 
         public override object GetValue(int i)
