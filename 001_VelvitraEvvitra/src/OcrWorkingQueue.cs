@@ -732,6 +732,9 @@ namespace Velvitra.Evvitra
                         return null;
                     }
 
+                    // The timed wait does not wait for the asynchronous stdout/stderr handlers;
+                    // the untimed one does, so the output below is complete.
+                    _processOcr.WaitForExit();
                     // auswerten des Prozessergebnisses
                     exitcode = _processOcr.ExitCode;
                     _processOcr.Dispose();
