@@ -180,9 +180,10 @@ namespace Evvitra.Common
 				for (int i = 0; i < nPages; i++)
 				{
 					// A page with text, in the document or recognised by the OCR, is never empty.
+					PdfLoadedPage page = doc.Pages[i];
 					string strOcrText = layoutResult?.Pages.FirstOrDefault(p => p.PageNumber == i + 1)?.Text;
-					bool bText = !string.IsNullOrWhiteSpace(strOcrText) || !string.IsNullOrWhiteSpace(doc.Pages[i].ExtractText());
-					empty[i] = bText ? ' ' : EmptyPage(doc.Pages[i], dMinPercentWhite, dMinPercentBlack);
+					bool bText = !string.IsNullOrWhiteSpace(strOcrText) || !string.IsNullOrWhiteSpace(page.ExtractText());
+					empty[i] = bText ? ' ' : EmptyPage(page, dMinPercentWhite, dMinPercentBlack);
 				}
 
 				// Pages of a long enough run of one colour separate the parts.

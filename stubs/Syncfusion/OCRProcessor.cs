@@ -74,10 +74,11 @@ namespace Syncfusion.OCRProcessor
                     for (int i = 0; i < doc.Pages.Count; i++)
                     {
                         string strBase = Path.Combine(strTemp, "page" + i);
-                        if (!WritePageImage(doc.Pages[i], strBase + ".png", out int nDpi))
+                        PdfLoadedPage page = doc.Pages[i];
+                        if (!WritePageImage(page, strBase + ".png", out int nDpi))
                         {
                             builder.AddPage(doc.Document, i + 1);
-                            layoutResult.Pages.Add(new OCRLayoutPage { PageNumber = i + 1, Text = doc.Pages[i].ExtractText() });
+                            layoutResult.Pages.Add(new OCRLayoutPage { PageNumber = i + 1, Text = page.ExtractText() });
                             continue;
                         }
                         RunTesseract(strBase, strDataPath, nDpi);

@@ -203,7 +203,10 @@ namespace Syncfusion.Pdf.Parsing
             _nNumber = nNumber;
         }
 
-        private UglyToad.PdfPig.Content.Page Page => _doc.Document.GetPage(_nNumber);
+        private UglyToad.PdfPig.Content.Page _page;
+
+        // Parsed once for this page object, however many of its members are read.
+        private UglyToad.PdfPig.Content.Page Page => _page ?? (_page = _doc.Document.GetPage(_nNumber));
 
         /// <summary>The page size in points.</summary>
         public SizeF Size => new SizeF((float)Page.Width, (float)Page.Height);

@@ -8,7 +8,6 @@ using Evvitra.Common;
 using GallaLor;
 using Syncfusion.Pdf.Parsing;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Xunit;
 
@@ -102,12 +101,7 @@ namespace Velvitra.Tests
         [Fact]
         public void CheckOcrLooksAtTextImagesAndFileType()
         {
-            byte[] textPdf;
-            using (var builder = new PdfDocumentBuilder())
-            {
-                builder.AddPage(595, 842).AddText("Schriftsatz 123/24", 12, new PdfPoint(50, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
-                textPdf = builder.Build();
-            }
+            byte[] textPdf = TestImages.TextPdf("Schriftsatz 123/24");
             byte[] twoImages;
             using (var builder = new PdfDocumentBuilder())
             {
