@@ -45,6 +45,7 @@ namespace Velvitra.Tests
 
                 InboxEntry inbox = Posteingang.Instance.Get(v, 1).Single();
                 Assert.Equal(strText, inbox.Text);
+                Assert.Equal(strText, History.Instance.GetEntry(v, nHnr, 10).Text);
                 Assert.Equal("123/24", inbox.Az);
                 Assert.Equal("Anna Berger", inbox.Name);
                 Assert.Empty(Posteingang.Instance.Get(v, 2));

@@ -297,9 +297,8 @@ namespace Velvitra.Ralmevo.Data
 
       // Ausgelagerten Text hinzufügen
       object o = v.InitCmd("select HTEXT from HISTORYHTEXT where HNR=:1", v.CCmdArg(nHnr)).ExecScalar();
-      // Unlike the list methods, this overflow text is expected as a string.
-      string strText = o as string;
-      if (!String.IsNullOrEmpty(strText)) h.Text += strText;
+      char[] arc = o as char[];
+      if (arc != null) h.Text += new String(arc);
 
       return h;
     }
