@@ -118,6 +118,7 @@ namespace GallaLor
                     //testen, ob OCR notwendig ist
                     if (!Ocr.CheckOcr(pdfDoc, !options.IgnoreImageCount, bPdf))
                         return (int)eErrors.ocr_not_neccessary;
+                    return (int)eErrors.success;
                 }
 
                 Assembly asmOcr = Assembly.GetEntryAssembly();
