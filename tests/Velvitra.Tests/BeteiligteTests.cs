@@ -37,6 +37,11 @@ namespace Velvitra.Tests
                 var exUser = Assert.Throws<InvalidOperationException>(() =>
                     Beteiligte.Instance.ActivateUser(v, 11, strGuid, strCode, "hans", "x", dtMin));
                 Assert.Equal("Der Benutzername existiert bereits.", exUser.Message);
+
+                // Without an address and a mail address the invitation says what is missing.
+                v.InitCmd("insert into BETEILIGTE (BETNR, NAME) values (13, 'Ohne Anschrift')").ExecNonQuery();
+                var exMail = Assert.Throws<ApplicationException>(() => Beteiligte.Instance.Invite(v, 13, out _, out _, out _, out _));
+                Assert.Equal("Zu dem Beteiligten konnte keine Mail-Adresse gefunden werden.", exMail.Message);
             }
         }
 

@@ -30,6 +30,23 @@ namespace Velvitra.Tests
             Assert.Equal(dtStart.ToUniversalTime(), f.Datum);
             f.ToLocalTime();
             Assert.Equal(dtStart.AddDays(-3), f.Vorfrist);
+
+            // A multi-day appointment ending at 00:30 in Berlin ends at 23:30 UTC on the day before.
+            string strTz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var multi = new Termin { Dauertermin = 1, Datum = dtStart, DatumBis = new DateTime(2024, 3, 12), UhrzeitBis = new TimeSpan(0, 30, 0) };
+                multi.ToUtc();
+                Assert.Equal(new DateTime(2024, 3, 11), multi.DatumBis);
+                Assert.Equal(new TimeSpan(23, 30, 0), multi.UhrzeitBis);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", strTz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -102,6 +102,8 @@ namespace Velvitra.Tests
                 var todo = ToDo("*123/24 Schriftsatz");
                 todo.ErinnerungsDatum = DateTime.Now.AddDays(1);
                 int nFrNr = Add(v, todo);
+                // A case without a caption is no hindrance.
+                v.InitCmd("update AKTEN set RUBRUM=null where NR=2024000123").ExecNonQuery();
 
                 Frist f = Todos.Instance.Get(v, nFrNr, "AB", true);
                 f.Text = "Schriftsatz fertig";

@@ -82,18 +82,18 @@ namespace Velvitra.Ralmevo.Data
 			strMailAddress = v.InitCmd(sqlComm, v.CCmdArg(nBetNr)).ExecScalar() as string;
 			if (String.IsNullOrEmpty(strMailAddress))
 			{
-				strMailAddress = b.EmailGesch;
+				strMailAddress = b?.EmailGesch;
 			}
 			if (String.IsNullOrEmpty(strMailAddress))
 			{
-				strMailAddress = b.Email;
+				strMailAddress = b?.Email;
 			}
 			if (String.IsNullOrEmpty(strMailAddress))
 			{
 				throw new ApplicationException( "Zu dem Beteiligten konnte keine Mail-Adresse gefunden werden.");
 			}
 
-			strAnrede = b.BAnrede;
+			strAnrede = b?.BAnrede;
 			if (String.IsNullOrEmpty(strAnrede))
 			{
 				strAnrede = "Sehr geehrte Damen und Herren,";

@@ -359,8 +359,7 @@ namespace Velvitra.Ralmevo.Data
     {
       List<Velvitra.Ralmevo.Dto.Ordner> lio = new List<Velvitra.Ralmevo.Dto.Ordner>();
       string strCmd = "select EBENE, ORDNERNR, ORDNERNAME, LFD from history_tree where nr = :1 and HNR=0 order by LFD ASC";
-      DbDataReader r = v.InitCmd(strCmd, v.CCmdArg(nAkte)).ExecReader();
-
+      using (DbDataReader r = v.InitCmd(strCmd, v.CCmdArg(nAkte)).ExecReader())
       while (r.Read())
       {
         Velvitra.Ralmevo.Dto.Ordner o = new Velvitra.Ralmevo.Dto.Ordner();
@@ -382,7 +381,7 @@ namespace Velvitra.Ralmevo.Data
       }
 
       strCmd = "select ORDNERNR, HNR from history_tree where nr = :1 and HNR>0 order by LFD ASC";
-      r = v.InitCmd(strCmd, v.CCmdArg(nAkte)).ExecReader();
+      using (DbDataReader r = v.InitCmd(strCmd, v.CCmdArg(nAkte)).ExecReader())
       while (r.Read())
       {
         short onr = (r[0] as short?) ?? 0;

@@ -349,8 +349,8 @@ namespace Velvitra.Ralmevo.Data
             if (frist.Nr > 0)
             {
                 var result = v.InitCmd("select AZ, RUBRUM from AKTEN where NR = :1", v.CCmdArg(frist.Nr)).ExecVector();
-                var az = (string)result?[0];
-                var re = (string)result?[1];
+                var az = result?[0] as string;
+                var re = result?[1] as string;
                 TermineTodosExt.AppendIf(sbNotizen, !string.IsNullOrEmpty(az), new[] { "\r\nAktenzeichen: ", az });
                 TermineTodosExt.AppendIf(sbNotizen, !string.IsNullOrEmpty(re), new[] { "\r\nRubrum: ", re });
             }

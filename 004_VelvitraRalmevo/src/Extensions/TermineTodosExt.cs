@@ -55,14 +55,15 @@ namespace Velvitra.Ralmevo.Extensions
 
         public static void ToUtc(this Termin pt)
         {
-            // UhrzeitBis is converted against the start date first. DatumBis is then combined with
-            // the already shifted time.
+            // UhrzeitBis is converted against the start date. DatumBis is combined with the
+            // unconverted end time, so the end day is shifted only once.
             if (pt.Dauertermin == 1)
             {
+                var tmUhrzeitBis = pt.UhrzeitBis;
                 var tmp = pt.Datum.CombineDateTime(pt.UhrzeitBis, DateTimeKind.Local);
                 tmp = tmp.ToUniversalTime();
                 pt.UhrzeitBis = TimePart(tmp);
-                tmp = pt.DatumBis.CombineDateTime(pt.UhrzeitBis, DateTimeKind.Local);
+                tmp = pt.DatumBis.CombineDateTime(tmUhrzeitBis, DateTimeKind.Local);
                 tmp = tmp.ToUniversalTime();
                 pt.DatumBis = DatePart(tmp);
             }
@@ -188,13 +189,13 @@ namespace Velvitra.Ralmevo.Extensions
                         if (pt.FahrtAnzeigen == 1 || pt.FahrtAnzeigen == 3)
                         {
                             pt_v.Datum = pt.Datum.Subtract(tsVor).Subtract(tsErni);
-                            pt_v.DatumBis = pt.DatumBis.Date;
+                            pt_v.DatumBis = pt.Datum.Subtract(tsErni).Date;
                             pt_v.UhrzeitBis = pt.Datum.Subtract(tsErni).TimeOfDay;
                         }
                         else
                         {
                             pt_v.Datum = pt.Datum.Subtract(tsVor);
-                            pt_v.DatumBis = pt.DatumBis.Date;
+                            pt_v.DatumBis = pt.Datum.Date;
                             pt_v.UhrzeitBis = pt.Datum.TimeOfDay;
                         }
                         pt_v.Text = "Vortermin: " + pt.Text;
