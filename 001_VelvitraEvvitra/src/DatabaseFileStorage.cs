@@ -88,7 +88,7 @@ namespace Velvitra.Evvitra {
         }
         var blob = osFile[1] as byte[];
         if (blob != null)
-          targetStream.Write(blob, (int)targetStream.Position, blob.Length);
+          targetStream.Write(blob, 0, blob.Length);
         else if (osFile[1] is string str) {
           var bb = new byte[str.Length];
           int n = 0;
@@ -97,7 +97,7 @@ namespace Velvitra.Evvitra {
             // byte per character.
             bb[n++] = (byte)c;
           }
-          targetStream.Write(bb, (int)targetStream.Position, bb.Length);
+          targetStream.Write(bb, 0, bb.Length);
         }
         // The target is rewound so that the caller can read the loaded document from the start.
         targetStream.Position = 0;

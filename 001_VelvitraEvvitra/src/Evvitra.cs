@@ -44,9 +44,11 @@ namespace Velvitra.Evvitra
         {
             lock (_lockTimer)
             {
+                // Every 500th tick the pending deletions of every service are tried again.
+                bool bDelPending = ++_nDelCounter == 500;
                 foreach (ScanServiceSettings serv in Utils.Settings.Services)
                 {
-                    if (++_nDelCounter == 500)
+                    if (bDelPending)
                     {
                         var sws = new SettingsWithScopedLogger(serv, "Timer");
 
@@ -77,7 +79,15 @@ namespace Velvitra.Evvitra
 
         private bool ScanDir(ScanServiceSettings serv)
         {
-            var files = Directory.EnumerateFiles(serv.SrcDir, "*.*", System.IO.SearchOption.TopDirectoryOnly);
+            IEnumerable<string> files;
+            try
+            {
+                files = Directory.EnumerateFiles(serv.SrcDir, "*.*", System.IO.SearchOption.TopDirectoryOnly);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
 
             List<String> xmlFiles = new List<string>();
             List<String> otherFiles = new List<string>();
@@ -104,7 +114,7 @@ namespace Velvitra.Evvitra
             {
                 var strBasename = Path.GetFileNameWithoutExtension(xmlFile);
                 var otherFile = otherFiles.FirstOrDefault(i => String.Compare(strBasename, Path.GetFileNameWithoutExtension(i), true)==0);
-                if (!String.IsNullOrEmpty(otherFile) && !error.Exists(i => String.Compare(i, strBasename, true) == 0) && !delPending.Exists(i => String.Compare(i, strBasename, true) == 0))
+                if (!String.IsNullOrEmpty(otherFile) && !error.Exists(i => String.Compare(i, strBasename, true) == 0) && !delPending.Exists(i => String.Compare(i, otherFile, true) == 0))
                 {
                     var sws = new SettingsWithScopedLogger(serv);
 
@@ -132,7 +142,7 @@ namespace Velvitra.Evvitra
             {
                 files = Directory.EnumerateFiles(serv.SrcDir, "*.*", System.IO.SearchOption.TopDirectoryOnly);
             }
-            catch (DirectoryNotFoundException)
+            catch (IOException)
             {
                 return false;
             }
@@ -142,7 +152,7 @@ namespace Velvitra.Evvitra
                 var ext = Path.GetExtension(file);
                 var filename = Path.GetFileName(file);
 
-                if (delPending.FindString(filename) < 0 && error.FindString(filename) < 0 && !delay.ContainsKey(file))
+                if (delPending.FindString(file) < 0 && error.FindString(Path.GetFileNameWithoutExtension(file)) < 0 && !delay.ContainsKey(file))
                 {
                     if (!String.IsNullOrEmpty(serv.XmlFileExtension))
                     {
@@ -298,7 +308,7 @@ namespace Velvitra.Evvitra
                             {
                                 sws.Logger.Error("Eintrag in Aktengeschichte zu Akte {az} für Datei {file} konnte nicht erzeugt werden: {error}", strAkteNr, strBase + strExtension, strError);
                                 srcStream.Close();
-                                DelFile(sws, strDestPath);
+                                DelFile(sws, sws.Settings.TransformPath(strDestPath));
                                 bSuccess = false;
                             }
                         }
@@ -531,7 +541,7 @@ namespace Velvitra.Evvitra
                                     sws.Logger.Error("Eintrag in Aktengeschichte zu Akte {az} für Datei {file}{ext} konnte nicht erzeugt werden: {error}.", strAkteNr, strBasename, strExt, strError);
                                 else
                                     sws.Logger.Error("Eintrag in Aktengeschichte für Datei {file}{ext} konnte nicht erzeugt werden: {error}.", strBasename, strExt, strError);
-                                DelFile(sws, strDestPath);
+                                DelFile(sws, sws.Settings.TransformPath(strDestPath));
                                 e = eNewFileError.NoHistoryEntry;
                             }
                         }
@@ -687,25 +697,39 @@ namespace Velvitra.Evvitra
                         vars["SrcFile"] = strSrcFile;
                         vars["DestFile"] = strDestPath;
 
-                        using (var env = Env(sws.Settings))
+                        try
                         {
-                            foreach (var sql in sws.Settings.SqlCommands)
+                            using (var env = Env(sws.Settings))
                             {
-                                var parsed = CmdParser.ReplaceVars(vars, sql);
-                                CmdParser.FindNextIndex(parsed, out String nri, out String ni);
-                                if (!String.IsNullOrEmpty(nri))
+                                foreach (var sql in sws.Settings.SqlCommands)
                                 {
-                                    var ni2 = env.NextIndex(nri, ni);
-                                    sws.Logger.Debug("NextIndex({0}, {1}) ist {2}", nri, ni, ni2);
-                                    parsed = CmdParser.ReplaceNextIndex(parsed, ni2);
+                                    var parsed = CmdParser.ReplaceVars(vars, sql);
+                                    CmdParser.FindNextIndex(parsed, out String nri, out String ni);
+                                    if (!String.IsNullOrEmpty(nri))
+                                    {
+                                        var ni2 = env.NextIndex(nri, ni);
+                                        sws.Logger.Debug("NextIndex({0}, {1}) ist {2}", nri, ni, ni2);
+                                        parsed = CmdParser.ReplaceNextIndex(parsed, ni2);
+                                    }
+                                    env.Cmd.Parameters.Clear();
+                                    env.Cmd.CommandText = parsed;
+                                    var nUpdates = env.ExecNonQuery();
+                                    sws.Logger.Debug("SQL-Befehl \"{0}\" wurde erfolgreich ausgeführt. Die Änderungen betreffen {1} Zeile(n)", env.Cmd.CommandText, nUpdates);
                                 }
-                                env.Cmd.Parameters.Clear();
-                                env.Cmd.CommandText = parsed;
-                                var nUpdates = env.ExecNonQuery();
-                                sws.Logger.Debug("SQL-Befehl \"{0}\" wurde erfolgreich ausgeführt. Die Änderungen betreffen {1} Zeile(n)", env.Cmd.CommandText, nUpdates);
+                                env.Commit();
                             }
-                            env.Commit();
                         }
+                        catch (Exception ex)
+                        {
+                            // Nothing was committed: the copy goes, the XML and source files stay.
+                            sws.Logger.Error(ex, "Die SQL-Befehle zu {xmlFile} konnten nicht ausgeführt werden.", strXmlFile);
+                            DelFile(sws, sws.Settings.TransformPath(strDestPath));
+                            return false;
+                        }
+                    }
+                    else
+                    {
+                        return false;
                     }
 
                     TryDelFile(sws, strXmlFile);

@@ -111,6 +111,11 @@ namespace Velvitra.Evvitra
         {
             foreach (ScanServiceSettings settings in Utils.Settings.Services)
             {
+                // After ShutDown the remaining services start no OCR run.
+                if (_tokenSource.IsCancellationRequested)
+                {
+                    break;
+                }
                 SettingsWithScopedLogger sws = new(settings, nameof(Worker));
                 sws.Logger.Verbose("Starte Worker mit Task-ID {0}", Task.CurrentId);
                 try
@@ -441,7 +446,7 @@ namespace Velvitra.Evvitra
                         {
                             Evvitra.InsertFileIntoAkte(sws, v, -1, strHart, dtHistory, strNewNameNoPath, Path.GetFileName(strNewNameNoPath), false, out var nNewHnr);
                             byte[] arBytes = File.ReadAllBytes(strFile);
-                            DatabaseFileStorage.StoreFileInDb(sws, strFile, arBytes, nNewHnr);
+                            DatabaseFileStorage.StoreFileInDb(sws, strNewNameNoPath, arBytes, nNewHnr);
 
                             sws.Logger.Information("Eintrag für Datei {file} wurde hinzugefügt.", strNewNameNoPath);
                         }
@@ -482,13 +487,14 @@ namespace Velvitra.Evvitra
                     SucheAZResult found = enumFound.First();
                     sws.Logger.Information(Properties.Resources.SucheAZOne, found.Nr, found.AZ);
 
-                    // In database mode, a single hit does not update HISTORY here. HART keeps its
-                    // pending suffix.
+                    // In database mode a single hit moves nothing; only the pending suffix goes.
                     if (!sws.Settings.StoreDocumentsInDatabase)
                     {   // Speicherung nach OCR in Aktenordner nur bei Dateispeicherung
                         MoveFileToAktenDir(sws, v, qItem, found, strHart, dtHistory, null, false);
                         return;
                     }
+                    v.InitCmd("update HISTORY set HART=:1 where HNR=:2", v.CCmdArg(strHart), v.CCmdArg(qItem.Hnr)).ExecNonQuery();
+                    v.Commit().BeginTransaction();
                 }
                 else
                 {
@@ -557,15 +563,19 @@ namespace Velvitra.Evvitra
                     // Copy does not overwrite here. CreateNewFileNameWithPages has already picked
                     // a free name.
                     File.Copy(strOneFileOfMultiple, strNewPhysName, false);
+                    File.Delete(strOneFileOfMultiple);
                     File.Delete(qItem.PhysDatei); // alte Orig.-Datei loeschen
                     sws.Logger.Information("Datei {fileSrc} wurde nach {fileDest} kopiert", strOneFileOfMultiple, strNewPhysName);
                 }
                 else
                 {
-                    // For a single document already in its case folder, nothing is moved or
-                    // updated. HART keeps its pending suffix.
+                    // A single document already in its case folder is not moved; its entry takes
+                    // the case and loses the pending suffix.
                     if (!bNewFile && string.Compare(strDestDirNoFile, strSrcDirNoFile, true) == 0)
                     {   // bereits im Zielverzeichnis
+                        v.InitCmd("update HISTORY set HART=:1, NR=:2 where HNR=:3", v.CCmdArg(strHart),
+                            v.CCmdArg(found.Nr), v.CCmdArg(qItem.Hnr)).ExecNonQuery();
+                        Evvitra.InsertIntoVorgelegtPosteingang(sws, v, found.Nr, qItem.Hnr);
                         return;
                     }
 

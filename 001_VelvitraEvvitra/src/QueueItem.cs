@@ -19,8 +19,7 @@ namespace Velvitra.Evvitra {
       get {
         ScanServiceSettings stMatch = null;
         if (!string.IsNullOrEmpty(Setting)) {
-          // First throws if no services are configured, even though its result is unused.
-          Utils.Settings.Services.First();
+          Utils.Settings.Services.FirstOrDefault();
           foreach (var sett in Utils.Settings.Services) {
             if (sett.Name == Setting) {
               stMatch = sett;

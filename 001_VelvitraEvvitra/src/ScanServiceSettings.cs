@@ -141,7 +141,7 @@ namespace Velvitra.Evvitra
                 OcrDataDir = useFastData ? "ocrdata_fast" : "ocrdata";
             }
             // The byte cast keeps only the low 8 bits, so 300 becomes 44.
-            OcrAccuracy = (byte)s.GetIntVal("OcrAccuracy").GetValueOrDefault();
+            OcrAccuracy = (byte)s.GetIntVal("OcrAccuracy").GetValueOrDefault(1);
             OcrSplitOnEmptyWhitePages = s.GetIntVal("OcrSplitOnEmptyWhitePages").GetValueOrDefault();
             OcrSplitOnEmptyBlackPages = s.GetIntVal("OcrSplitOnEmptyBlackPages").GetValueOrDefault();
             OcrMinWhiteLevelPercent = s.GetDoubleVal("OcrMinWhiteLevelPercent").GetValueOrDefault();

@@ -52,6 +52,8 @@ namespace Velvitra.Evvitra
             }
             catch (Exception)
             {
+                // Without its settings Evvitra cannot work: the first use of Utils reports why.
+                throw;
             }
         }
 

@@ -88,10 +88,12 @@ namespace Velvitra.Tests
             Assert.True(File.Exists(strBadXst) && File.Exists(strBadScan));
         }
 
-        [Fact]
-        public void AMissingSourceFolderStopsTheService()
+        [Theory]
+        [InlineData("")]
+        [InlineData("UseXST=1")]
+        public void AMissingSourceFolderStopsTheService(string strKeys)
         {
-            var e = new EvvitraSetup("", "");
+            var e = new EvvitraSetup(strKeys, "");
             Directory.Delete(e.Src);
             var stop = (ManualResetEvent)typeof(Velvitra.Evvitra.ServiceScan)
                 .GetField("_eventStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);

@@ -35,6 +35,21 @@ namespace Velvitra.Tests
             return strPath;
         }
 
+        /// <summary>
+        /// A GallaLor.exe that runs strScript, in a new current folder, where Mono looks for it
+        /// first; returns the current folder before.
+        /// </summary>
+        private static string FakeGallaLor(string strScript)
+        {
+            string strDir = Path.Combine(Path.GetTempPath(), "fake-ocr-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strDir);
+            File.WriteAllText(Path.Combine(strDir, "GallaLor.exe"), "#!/bin/sh\n" + strScript + "\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(strDir, "GallaLor.exe") + "\"").WaitForExit();
+            string strCwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = strDir;
+            return strCwd;
+        }
+
         [Fact]
         public void AnXmlFileImportsItsDocumentAndRunsItsCommands()
         {
@@ -57,6 +72,23 @@ namespace Velvitra.Tests
             Assert.Equal(new object[] { 2024000123, strCopy, "Klage" }, e.Row("select NR, DATEI, HART from HISTORY where HNR=42"));
             Assert.Equal("Klage", e.Scalar("select WEGEN from AKTEN"));
             Assert.True(File.Exists(strBad));
+        }
+
+        [Fact]
+        public void AnXmlImportThatFailsKeepsItsFiles()
+        {
+            var e = new EvvitraSetup("XmlFileExtension=xml\nXPathVar_SrcFile=string(/Import/Datei)\nXPathVar_DestFile=string(/Import/Ziel)\n" +
+                "SqlCommand1=update NICHTDA set WERT=1");
+            // No folder can be made below a file, and the command names no table.
+            string strDoc1 = e.SrcFile("eins.pdf", TestImages.TextPdf("Eins"));
+            string strXml1 = e.SrcFile("eins.xml", System.Text.Encoding.UTF8.GetBytes($"<Import><Datei>{strDoc1}</Datei><Ziel>{strDoc1}/akte/eins.pdf</Ziel></Import>"));
+            string strDoc2 = e.SrcFile("zwei.pdf", TestImages.TextPdf("Zwei"));
+            string strXml2 = e.SrcFile("zwei.xml", System.Text.Encoding.UTF8.GetBytes($"<Import><Datei>{strDoc2}</Datei></Import>"));
+
+            e.RunUntil(() => e.Log.Contains("konnte nicht angelegt werden") && e.Log.Contains("Die SQL-Befehle zu"));
+
+            Assert.All(new[] { strDoc1, strXml1, strDoc2, strXml2 }, f => Assert.True(File.Exists(f), f));
+            Assert.Empty(Directory.GetFiles(e.Dest));
         }
 
         [Fact]
@@ -175,11 +207,15 @@ namespace Velvitra.Tests
             Assert.True(File.Exists(strSrc));
 
             e.RunUntil(() => e.Scalar("select count(*) from OCRQUEUE") as int? == 1);
+            // A second service with a queued document, which the shut down pass leaves alone.
+            string strOther = Path.Combine(e.Dest, "anderer.pdf");
+            File.WriteAllBytes(strOther, TestImages.TextPdf("Anderer"));
+            TestDb.Exec(e.Db, $"insert into HISTORY (HNR, DATEI, HART) values (50, '{strOther}', 'Eingangspost (OCR ausstehend)');" +
+                "insert into OCRQUEUE (HNR, ERSTELLT, SEITEN, SETTING) values (50, '2024-01-01 00:00:00.000', 1, 'Zweiter');");
+            string strIni = Path.ChangeExtension(typeof(EvvitraService).Assembly.Location, ".ini");
+            EvvitraSetup.WriteIni(File.ReadAllText(strIni) + $"\n[Zweiter]\nSourceDir={e.Src}\nDestDir={e.Dest}\nDatabase={e.Db}\nFileTypes=pdf\n");
             // An OCR tool that does not end by itself: ShutDown ends it and the try is recorded.
-            string strDir = Path.Combine(Path.GetTempPath(), "slow-ocr-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(strDir);
-            File.WriteAllText(Path.Combine(strDir, "GallaLor.exe"), "#!/bin/sh\nsleep 60\n");
-            string strPath = OnPath(Path.Combine(strDir, "GallaLor.exe"));
+            string strCwd = FakeGallaLor("exec sleep 60");
             try
             {
                 // A queue of its own, since a shut down queue stays shut down.
@@ -194,9 +230,37 @@ namespace Velvitra.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", strPath);
+                Environment.CurrentDirectory = strCwd;
             }
-            Assert.Equal(1, e.Scalar("select VERSUCHE from OCRQUEUE"));
+            Assert.Equal(1, e.Scalar("select VERSUCHE from OCRQUEUE where HNR=1"));
+            Assert.Equal(DBNull.Value, e.Scalar("select VERSUCHE from OCRQUEUE where HNR=50"));
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("StoreDocumentsInDatabase=1")]
+        public void TheCaseFoundAfterOcrEndsThePendingMark(string strKeys)
+        {
+            var e = new EvvitraSetup("OcrFileTypes=pdf\nReadAZfromPDF=1\n" + strKeys);
+            // The case's folder is the folder of unassigned scans.
+            TestDb.Exec(e.Db, string.Format(EvvitraSetup.CaseFolder, e.Dest));
+            e.SrcFile("brief.pdf", TestImages.ScannedPdf(TestImages.Page("Brief", Color.White)));
+            e.RunUntil(() => e.Scalar("select count(*) from OCRQUEUE") as int? == 1);
+
+            // An OCR tool whose result names the case.
+            string strText = Path.Combine(e.LogDir, "text.pdf");
+            File.WriteAllBytes(strText, TestImages.TextPdf("Ihr Zeichen 123/24, Schreiben vom 1.2.2024"));
+            string strCwd = FakeGallaLor($"cp \"{strText}\" \"$2\"\necho \"$2\"");
+            try
+            {
+                QueuePass(OcrWorkingQueue.Instance);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = strCwd;
+            }
+            Assert.Equal(0, e.Scalar("select count(*) from OCRQUEUE"));
+            Assert.Equal("Eingangspost", e.Scalar("select HART from HISTORY"));
         }
     }
 }
