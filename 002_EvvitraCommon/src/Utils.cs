@@ -31,7 +31,7 @@ namespace Evvitra.Common
 
 		public static void DeleteOcrTempFiles(DateTime dtStartOcr)
 		{
-			IEnumerable<string> files = Directory.EnumerateFiles(Path.GetTempPath(), "tmp*.tmp", SearchOption.TopDirectoryOnly);
+			IEnumerable<string> files = Directory.EnumerateFiles(_ocrTempPath, "tmp*.tmp", SearchOption.TopDirectoryOnly);
 			// Enumerating twice walks the folder again; files added between passes are not
 			// counted.
 			var toDelete = new List<string>(Enumerable.Count(files));

@@ -146,6 +146,21 @@ namespace Velvitra.Tests
         }
 
         [Fact]
+        public void OnlyTheOcrTempFilesAreDeleted()
+        {
+            DateTime dtStart = DateTime.Now.AddSeconds(-1);
+            string strOther = Path.GetTempFileName();
+            string strOcr = Path.Combine(global::Evvitra.Common.Utils.OcrTempPath, "tmp" + Guid.NewGuid().ToString("N") + ".tmp");
+            File.WriteAllText(strOcr, "");
+
+            global::Evvitra.Common.Utils.DeleteOcrTempFiles(dtStart);
+
+            Assert.True(File.Exists(strOther));
+            Assert.False(File.Exists(strOcr));
+            File.Delete(strOther);
+        }
+
+        [Fact]
         public void OcrSplitsAtEmptyWhitePages()
         {
             string strOut = Temp("stapel.pdf");
