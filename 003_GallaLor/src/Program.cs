@@ -90,9 +90,9 @@ namespace GallaLor
             try
             {
                 var parser = new ByAttributeParser<ProgOptions>();
-                // A parse failure shows usage but still returns exit code 0.
+                // A parse failure shows usage and returns argument_error.
                 if (!parser.PrepareParser(args, new ICommandLineFilter[] { new CheckOCRFilter() }).ParseOrShowUsage())//Fehler in den Argumenten?
-                    return (int)eErrors.success;
+                    return (int)eErrors.argument_error;
                 var options = parser.FillObject();//Programm-Optionen laden
                 if (options == null)//Programmende bei /check, --version oder -?
                     return (int)eErrors.success;
