@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Velvitra.Ext.Data;
 using Xunit;
 
@@ -119,6 +121,25 @@ namespace Velvitra.Tests
                 Assert.NotSame(vCached, h.V);
                 Assert.Equal("1/24", h.V.InitCmd("select AZ from AKTEN").ExecScalar());
             }
+
+            // While one caller waits for a connection, its holder still gets another one.
+            string strOther = TestDb.Create();
+            var held = new ManualResetEventSlim();
+            var holder = Task.Run(() =>
+            {
+                using (new SqlBaseEnvCached(strDb, false))
+                {
+                    held.Set();
+                    Thread.Sleep(300);
+                    using (new SqlBaseEnvCached(strOther, false)) { }
+                }
+            });
+            var waiter = Task.Run(() =>
+            {
+                held.Wait();
+                using (new SqlBaseEnvCached(strDb, false)) { }
+            });
+            Assert.True(Task.WaitAll(new[] { holder, waiter }, 10000));
         }
     }
 }

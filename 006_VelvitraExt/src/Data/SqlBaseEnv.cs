@@ -131,9 +131,15 @@ namespace Velvitra.Ext.Data {
             }
 
             _conn = SqlBaseHelper.Factory.CreateConnection();
-            _conn.ConnectionString = connString.ToString();
-            _conn.Open();
-            _trans = _conn.BeginTransaction();
+            try {
+                _conn.ConnectionString = connString.ToString();
+                _conn.Open();
+                _trans = _conn.BeginTransaction();
+            } catch {
+                // The caller gets no object to dispose, so the connection is disposed here.
+                _conn.Dispose();
+                throw;
+            }
 
             _cmd = _conn.CreateCommand();
         }
@@ -306,13 +312,14 @@ namespace Velvitra.Ext.Data {
         /// <summary>
         /// Drops the current transaction without committing it, reopens the connection and starts a
         /// new transaction, so the rule that an open session holds a transaction keeps holding
-        /// after a reconnect.
+        /// after a reconnect. The shared command is bound to the new transaction.
         /// </summary>
         private void Reopen() {
             _trans?.Dispose();
             _conn.Close();
             _conn.Open();
             _trans = _conn.BeginTransaction();
+            _cmd.Transaction = _trans;
 
             //no logging in the Ext layer
         }

@@ -85,32 +85,37 @@ namespace Velvitra.Ext.Data
         }
         /// <summary>
         /// strConn is the dictionary key, so strings that differ only in spelling get separate
-        /// connections. The cache lock stays held while waiting for a busy entry, so that wait also
-        /// blocks every other GetEnv call.
+        /// connections. A busy entry is waited for after the cache lock is released, so the holder
+        /// of that entry can still get other connections.
         /// </summary>
         public Env GetEnv(string strConn, bool bConnectionString)
         {
+            CacheEntry entry;
             lock (_mutexCache)
             {
-                if (_dictConn.TryGetValue(strConn, out CacheEntry entry))
+                if (!_dictConn.TryGetValue(strConn, out entry))
                 {
-                    // Waits for the previous holder to release the entry before the transaction
-                    // state is read.
-                    entry.Lock();
-                    if (entry.Env.Trans == null)
-                    {
-                        entry.Env.BeginTransaction();
-                    }
-                }
-                else
-                {
-                    // A new entry is locked at once, before the cache lock is released.
                     entry = new CacheEntry(new SqlBaseEnv(strConn, bConnectionString));
                     _dictConn[strConn] = entry;
-                    entry.Lock();
+                }
+            }
+            // Waits for the previous holder to release the entry before the transaction state is
+            // read.
+            entry.Lock();
+            try
+            {
+                if (entry.Env.Trans == null)
+                {
+                    entry.Env.BeginTransaction();
                 }
                 // The Env constructor also starts a transaction if none is open.
                 return new Env(entry);
+            }
+            catch
+            {
+                // No Env is handed out, so the entry is released again.
+                entry.ReleaseLock();
+                throw;
             }
         }
         /// <summary>
@@ -157,6 +162,12 @@ namespace Velvitra.Ext.Data
                             // the next Env starts a fresh one.
                             _entry.Env.ClearTransaction();
                             // ignore it....
+                        }
+                        catch
+                        {
+                            // Any other failure releases the entry too, then goes to the caller.
+                            _entry.ReleaseLock();
+                            throw;
                         }
                     }
                     // ReleaseMutex throws ApplicationException when this thread does not own the

@@ -314,7 +314,15 @@ namespace Velvitra.Ext.Data
             dbConn.ConnectionString = strConn;
 
             // Datenbankverbindung öffnen
-            Connect(dbConn);
+            try
+            {
+                Connect(dbConn);
+            }
+            catch
+            {
+                dbConn.Dispose();
+                throw;
+            }
 
             return dbConn;
         }
@@ -788,6 +796,7 @@ namespace Velvitra.Ext.Data
         {
             using (DbCommand cmd = dbConn.CreateCommand())
             {
+                cmd.Transaction = dbTrans;
                 cmd.CommandText = String.Format(strDBExistsTableTemplate, Quote(strName));
                 if ((int)cmd.ExecuteScalar() == 0)
                 {
