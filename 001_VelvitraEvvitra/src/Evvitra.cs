@@ -150,7 +150,6 @@ namespace Velvitra.Evvitra
             foreach (var file in files)
             {
                 var ext = Path.GetExtension(file);
-                var filename = Path.GetFileName(file);
 
                 if (delPending.FindString(file) < 0 && error.FindString(Path.GetFileNameWithoutExtension(file)) < 0 && !delay.ContainsKey(file))
                 {

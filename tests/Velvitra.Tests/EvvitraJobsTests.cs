@@ -212,8 +212,7 @@ namespace Velvitra.Tests
             File.WriteAllBytes(strOther, TestImages.TextPdf("Anderer"));
             TestDb.Exec(e.Db, $"insert into HISTORY (HNR, DATEI, HART) values (50, '{strOther}', 'Eingangspost (OCR ausstehend)');" +
                 "insert into OCRQUEUE (HNR, ERSTELLT, SEITEN, SETTING) values (50, '2024-01-01 00:00:00.000', 1, 'Zweiter');");
-            string strIni = Path.ChangeExtension(typeof(EvvitraService).Assembly.Location, ".ini");
-            EvvitraSetup.WriteIni(File.ReadAllText(strIni) + $"\n[Zweiter]\nSourceDir={e.Src}\nDestDir={e.Dest}\nDatabase={e.Db}\nFileTypes=pdf\n");
+            EvvitraSetup.WriteIni(File.ReadAllText(EvvitraSetup.IniFile) + $"\n[Zweiter]\nSourceDir={e.Src}\nDestDir={e.Dest}\nDatabase={e.Db}\nFileTypes=pdf\n");
             // An OCR tool that does not end by itself: ShutDown ends it and the try is recorded.
             string strCwd = FakeGallaLor("exec sleep 60");
             try

@@ -43,10 +43,13 @@ namespace Velvitra.Tests
             Assert.True(EvvitraUtils.InitDatabases("9.9.9.9"));
         }
 
-        /// <summary>Writes Evvitra.ini beside Evvitra.exe and has Evvitra read it again.</summary>
+        /// <summary>Evvitra.ini beside Evvitra.exe.</summary>
+        public static string IniFile => Path.ChangeExtension(typeof(EvvitraService).Assembly.Location, ".ini");
+
+        /// <summary>Writes Evvitra.ini and has Evvitra read it again.</summary>
         public static void WriteIni(string strIni)
         {
-            File.WriteAllText(Path.ChangeExtension(typeof(EvvitraService).Assembly.Location, ".ini"), strIni);
+            File.WriteAllText(IniFile, strIni);
             EvvitraUtils.Settings.ReadSettings();
         }
 
